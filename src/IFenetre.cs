@@ -1,0 +1,7 @@
+interface IFenetre
+{
+        void Fermer();
+        string ChoisirDossier();
+        bool Copier(string texte);
+        void Notifier(string titre, string texte);
+}
