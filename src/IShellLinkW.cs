@@ -28,3 +28,12 @@ interface IShellLinkW
         void Resolve(IntPtr fenetre, uint options);
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string fichier);
 }
+
+/// <summary>
+/// Shell link COM class (CLSID_ShellLink); <c>new CShellLink()</c> creates the shell's object, which
+/// implements <see cref="IShellLinkW"/> and IPersistFile.
+/// </summary>
+[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+class CShellLink
+{
+}
