@@ -100,7 +100,7 @@ public abstract class Essai : IDisposable
     /// <summary>A manager as Program makes it, but on the site stand-in, with its own desktop and menu.</summary>
     internal Manager Nouveau(string dossier = null, string base_ = null)
     {
-        return new Manager(dossier ?? Dossier, base_ ?? Site.Url, Site.Cle, Bureau, Menu) { Fenetre = Fenetre };
+        return new Manager(dossier ?? Dossier, base_ ?? Site.Url, base_ == null ? Site.Cle : null, Bureau, Menu) { Fenetre = Fenetre };
     }
 
     /// <summary>A page call, as Fenetre.Message makes it.</summary>
