@@ -109,23 +109,30 @@ public abstract class Essai : IDisposable
     internal static List<Dico> Logiciels(Manager m) => ((List<object>)m.etat()["logiciels"]).Cast<Dico>().ToList();
     internal static Dico Logiciel(Manager m, string id) => Logiciels(m).Single(l => (string)l["id"] == id);
 
+    /// <summary>Waits until <paramref name="fait"/> holds, at most <paramref name="secondes"/>.</summary>
+    internal static void Jusqua(Func<bool> fait, string quoi, int secondes = 60)
+    {
+        var fin = DateTime.UtcNow.AddSeconds(secondes);
+        while (!fait())
+        {
+            Assert.True(DateTime.UtcNow < fin, quoi);
+            Thread.Sleep(50);
+        }
+    }
+
+    internal static List<object> Historique(Manager m) => (List<object>)m.etat()["historique"];
+
     /// <summary>Waits until the history holds <paramref name="n"/> entries; returns the newest.</summary>
     internal static Dico Attendre(Manager m, int n)
     {
-        var fin = DateTime.UtcNow.AddSeconds(60);
-        while (true)
-        {
-            var h = (List<object>)m.etat()["historique"];
-            if (h.Count >= n) return (Dico)h[0];
-            Assert.True(DateTime.UtcNow < fin, "pas d'entrée d'historique");
-            Thread.Sleep(50);
-        }
+        Jusqua(() => Historique(m).Count >= n, "pas d'entrée d'historique");
+        return (Dico)Historique(m)[0];
     }
 
     /// <summary>Installs a program through the page call and waits for it.</summary>
     internal static void Installer(Manager m, string id)
     {
-        int avant = ((List<object>)m.etat()["historique"]).Count;
+        int avant = Historique(m).Count;
         Assert.Equal("{\"r\":\"\"}", Appel(m, "installer", id));
         var entree = Attendre(m, avant + 1);
         Assert.True((bool)entree["reussi"], (string)entree["message"]);

@@ -200,9 +200,8 @@ public class Regles : Essai
         Assert.Equal("Aucun téléchargement en cours", m.annuler());
         m.actualiser();
         m.installer("tt-table");
-        for (int i = 0; i < 1200 && (string)((Dico)((List<object>)m.etat()["historique"])[0])["nom"] != "TT Table"; i++)
-            System.Threading.Thread.Sleep(50);
-        var h = (List<object>)m.etat()["historique"];
+        Jusqua(() => (string)((Dico)Historique(m)[0])["nom"] == "TT Table", "pas d'entrée TT Table");
+        var h = Historique(m);
         Assert.Equal(Manager.HISTORIQUE_MAX, h.Count);
         Assert.Equal("TT Table", ((Dico)h[0])["nom"]);
         Assert.Equal("vieux 48", ((Dico)h.Last())["nom"]);

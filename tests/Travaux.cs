@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -66,8 +65,7 @@ public class Travaux : Essai
         // Relaunched with --mis-a-jour, the new copy deletes the old one a little later.
         Manager.DelaiEffacement = 0;
         Nouveau().Demarrer(true);
-        for (int i = 0; i < 100 && File.Exists(ancien); i++) Thread.Sleep(50);
-        Assert.False(File.Exists(ancien));
+        Jusqua(() => !File.Exists(ancien), ".ancien toujours là", 5);
     }
 
     [Fact]
@@ -140,7 +138,7 @@ public class Travaux : Essai
         m.installer("tt-table");
         Assert.Equal("mise à jour non signée", Attendre(m, 5)["message"]);
         Assert.Equal(new[] { "TT Table", "TT Pulse", "TT Pulse", "TT Pulse", "TT Pulse" },
-            ((List<object>)m.etat()["historique"]).Select(h => ((Dico)h)["nom"]));
+            Historique(m).Select(h => ((Dico)h)["nom"]));
         Assert.Contains("TT Table", File.ReadAllText(Path.Combine(Dossier, "historique.json")));
     }
 
@@ -253,7 +251,7 @@ public class Travaux : Essai
         // The start-up check alerts and downloads nothing.
         Assert.True(m.Verifier(false));
         Assert.Equal("Mise à jour disponible : TT Pulse 1.3.0", Fenetre.Notices.Single());
-        Assert.Single((List<object>)m.etat()["historique"]);
+        Assert.Single(Historique(m));
         // The hourly loop downloads it, and announces it only once.
         int attentes = 0;
         Manager.Dormir = ms => { Assert.Equal(3600000, ms); if (++attentes == 2) throw new OperationCanceledException(); };
