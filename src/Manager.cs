@@ -698,13 +698,23 @@ class Manager
         if (!REGLAGES.ContainsKey(nom)) return "Réglage inconnu";
         try
         {
-            // The Windows startup entry is changed before the setting is stored, so a failure
-            // leaves both unchanged.
-            if (nom == "windows")
-                Installation.DemarrageWindows(valeur
-                    ? "\"" + Path.Combine(dossier, "TT Manager.exe") + "\" --demarrage" : null);
+            // The Windows startup entry is changed before the setting is stored; if the setting
+            // can't be stored, both are put back, so a failure leaves both unchanged.
+            var commande = "\"" + Path.Combine(dossier, "TT Manager.exe") + "\" --demarrage";
+            if (nom == "windows") Installation.DemarrageWindows(valeur ? commande : null);
             // Only shortcuts of installed programs follow a change of bureau or menu.
-            lock (_verrou) { reglages[nom] = valeur; EcrireIni(); }
+            lock (_verrou)
+            {
+                var avant = reglages[nom];
+                reglages[nom] = valeur;
+                try { EcrireIni(); }
+                catch
+                {
+                    reglages[nom] = avant;
+                    if (nom == "windows") Installation.DemarrageWindows(avant ? commande : null);
+                    throw;
+                }
+            }
             if (nom == "bureau" || nom == "menu")
             {
                 List<Dico> logiciels;
