@@ -126,34 +126,18 @@ intptr_t CreateFileW(const wchar *nom, uint32_t acces, uint32_t partage, void *s
     return fd;
 }
 
-typedef struct { uint32_t bas, haut; } FILETIME;
 typedef struct {
-    uint32_t attributs;
-    FILETIME creation, acces, ecriture;
+    uint32_t attributs, temps[6];
     uint32_t serie, tailleHaute, tailleBasse, liens, indexHaut, indexBas;
 } INFO_FICHIER;
 
-static FILETIME temps(struct timespec t)
-{
-    /* 100 ns ticks since 1601-01-01. */
-    uint64_t v = ((uint64_t)t.tv_sec + 11644473600ull) * 10000000ull + (uint64_t)t.tv_nsec / 100;
-    return (FILETIME){ (uint32_t)v, (uint32_t)(v >> 32) };
-}
-
+/* Fills what the caller reads (the volume serial and the file index); the rest stays zero. */
 int GetFileInformationByHandle(intptr_t fichier, INFO_FICHIER *info)
 {
     struct stat st;
     if (fstat((int)fichier, &st) != 0) return echec(errno);
     memset(info, 0, sizeof *info);
-    info->attributs = S_ISDIR(st.st_mode) ? 0x10 : 0x80;            /* DIRECTORY or NORMAL */
-    if (!(st.st_mode & 0222)) info->attributs |= 0x1;                /* READONLY */
-    info->creation = temps(st.st_ctim);
-    info->acces = temps(st.st_atim);
-    info->ecriture = temps(st.st_mtim);
     info->serie = (uint32_t)st.st_dev;
-    info->tailleHaute = (uint32_t)((uint64_t)st.st_size >> 32);
-    info->tailleBasse = (uint32_t)st.st_size;
-    info->liens = (uint32_t)st.st_nlink;
     info->indexHaut = (uint32_t)((uint64_t)st.st_ino >> 32);
     info->indexBas = (uint32_t)st.st_ino;
     return 1;
@@ -200,9 +184,8 @@ struct Lien {
     const Vtable *lien;       /* IShellLinkW */
     const Vtable *persiste;   /* IPersistFile, right after: (Lien *)((void **)this - 1) */
     uint32_t refs;
-    wchar *chemin, *description, *dossier, *arguments, *icone, *relatif;
-    int indiceIcone, affichage;
-    uint16_t touche;
+    wchar *chemin, *dossier, *icone;
+    int indiceIcone;
 };
 
 static Lien *de_persiste(void *p) { return (Lien *)((char *)p - offsetof(Lien, persiste)); }
@@ -223,7 +206,7 @@ static HRESULT demander(Lien *l, const GUID *iid, void **sortie)
 static uint32_t lacher(Lien *l)
 {
     if (--l->refs) return l->refs;
-    free(l->chemin); free(l->description); free(l->dossier); free(l->arguments); free(l->icone); free(l->relatif);
+    free(l->chemin); free(l->dossier); free(l->icone);
     free(l);
     return 0;
 }
@@ -237,51 +220,28 @@ static HRESULT ranger(wchar **champ, const wchar *valeur)
     return S_OK;
 }
 
-static HRESULT rendre(const wchar *valeur, wchar *tampon, int taille)
-{
-    if (!tampon || taille <= 0) return E_INVALIDARG;
-    size_t n = wlen(valeur);
-    if (n >= (size_t)taille) n = (size_t)taille - 1;
-    if (n) memcpy(tampon, valeur, 2 * n);
-    tampon[n] = 0;
-    return S_OK;
-}
-
 static HRESULT L_QI(Lien **t, const GUID *iid, void **s) { return demander((Lien *)t, iid, s); }
 static uint32_t L_AddRef(Lien **t) { return ++((Lien *)t)->refs; }
 static uint32_t L_Release(Lien **t) { return lacher((Lien *)t); }
-static HRESULT L_GetPath(Lien **t, wchar *f, int n, void *d, uint32_t o) { (void)d; (void)o; return rendre(((Lien *)t)->chemin, f, n); }
+/* The slots that TT Manager never calls answer E_NOTIMPL. */
 static HRESULT L_NonFait(void) { return E_NOTIMPL; }
-static HRESULT L_GetDescription(Lien **t, wchar *s, int n) { return rendre(((Lien *)t)->description, s, n); }
-static HRESULT L_SetDescription(Lien **t, const wchar *s) { return ranger(&((Lien *)t)->description, s); }
-static HRESULT L_GetWorkingDirectory(Lien **t, wchar *s, int n) { return rendre(((Lien *)t)->dossier, s, n); }
 static HRESULT L_SetWorkingDirectory(Lien **t, const wchar *s) { return ranger(&((Lien *)t)->dossier, s); }
-static HRESULT L_GetArguments(Lien **t, wchar *s, int n) { return rendre(((Lien *)t)->arguments, s, n); }
-static HRESULT L_SetArguments(Lien **t, const wchar *s) { return ranger(&((Lien *)t)->arguments, s); }
-static HRESULT L_GetHotkey(Lien **t, uint16_t *k) { if (!k) return E_POINTER; *k = ((Lien *)t)->touche; return S_OK; }
-static HRESULT L_SetHotkey(Lien **t, uint16_t k) { ((Lien *)t)->touche = k; return S_OK; }
-static HRESULT L_GetShowCmd(Lien **t, int *a) { if (!a) return E_POINTER; *a = ((Lien *)t)->affichage; return S_OK; }
-static HRESULT L_SetShowCmd(Lien **t, int a) { ((Lien *)t)->affichage = a; return S_OK; }
-static HRESULT L_GetIconLocation(Lien **t, wchar *f, int n, int *i)
-{ if (!i) return E_POINTER; *i = ((Lien *)t)->indiceIcone; return rendre(((Lien *)t)->icone, f, n); }
 static HRESULT L_SetIconLocation(Lien **t, const wchar *f, int i) { ((Lien *)t)->indiceIcone = i; return ranger(&((Lien *)t)->icone, f); }
-static HRESULT L_SetRelativePath(Lien **t, const wchar *c, uint32_t r) { (void)r; return ranger(&((Lien *)t)->relatif, c); }
 static HRESULT L_SetPath(Lien **t, const wchar *f) { return ranger(&((Lien *)t)->chemin, f); }
 
 /* Slots in IShellLinkW.cs's order, after IUnknown. */
 static const Vtable VT_LIEN = { {
-    L_QI, L_AddRef, L_Release, L_GetPath, L_NonFait /* GetIDList */, L_NonFait /* SetIDList */,
-    L_GetDescription, L_SetDescription, L_GetWorkingDirectory, L_SetWorkingDirectory,
-    L_GetArguments, L_SetArguments, L_GetHotkey, L_SetHotkey, L_GetShowCmd, L_SetShowCmd,
-    L_GetIconLocation, L_SetIconLocation, L_SetRelativePath, L_NonFait /* Resolve */, L_SetPath,
+    L_QI, L_AddRef, L_Release, L_NonFait /* GetPath */, L_NonFait /* GetIDList */, L_NonFait /* SetIDList */,
+    L_NonFait /* GetDescription */, L_NonFait /* SetDescription */, L_NonFait /* GetWorkingDirectory */,
+    L_SetWorkingDirectory, L_NonFait /* GetArguments */, L_NonFait /* SetArguments */,
+    L_NonFait /* GetHotkey */, L_NonFait /* SetHotkey */, L_NonFait /* GetShowCmd */, L_NonFait /* SetShowCmd */,
+    L_NonFait /* GetIconLocation */, L_SetIconLocation, L_NonFait /* SetRelativePath */, L_NonFait /* Resolve */,
+    L_SetPath,
 } };
 
 static HRESULT P_QI(void *t, const GUID *iid, void **s) { return demander(de_persiste(t), iid, s); }
 static uint32_t P_AddRef(void *t) { return ++de_persiste(t)->refs; }
 static uint32_t P_Release(void *t) { return lacher(de_persiste(t)); }
-static HRESULT P_GetClassID(void *t, GUID *g)
-{ (void)t; if (!g) return E_POINTER; *g = (GUID){ 0x00021401, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } }; return S_OK; }
-static HRESULT P_IsDirty(void *t) { (void)t; return S_OK; }
 
 static void ecrire_champ(FILE *f, const char *cle, const wchar *valeur)
 {
@@ -302,15 +262,13 @@ static HRESULT P_Save(void *t, const wchar *nom, int retenir)
     if (!f) return HRESULT_WIN32(win32(e));
     fprintf(f, "[TT Manager stand-in of a Windows shell link (.lnk)]\n");
     ecrire_champ(f, "Target", l->chemin);
-    ecrire_champ(f, "Arguments", l->arguments);
     ecrire_champ(f, "WorkingDirectory", l->dossier);
-    ecrire_champ(f, "Description", l->description);
     if (l->icone) { ecrire_champ(f, "IconFile", l->icone); fprintf(f, "IconIndex=%d\n", l->indiceIcone); }
     return fclose(f) == 0 ? S_OK : E_FAIL;
 }
 
 static const Vtable VT_PERSISTE = { {
-    P_QI, P_AddRef, P_Release, P_GetClassID, P_IsDirty, L_NonFait /* Load */, P_Save,
+    P_QI, P_AddRef, P_Release, L_NonFait /* GetClassID */, L_NonFait /* IsDirty */, L_NonFait /* Load */, P_Save,
     L_NonFait /* SaveCompleted */, L_NonFait /* GetCurFile */,
 } };
 
@@ -326,7 +284,6 @@ HRESULT CoCreateInstance(const GUID *classe, void *exterieur, uint32_t contexte,
     l->lien = &VT_LIEN;
     l->persiste = &VT_PERSISTE;
     l->refs = 1;
-    l->affichage = 1;                                                /* SW_SHOWNORMAL */
     HRESULT r = demander(l, iid, sortie);
     lacher(l);
     return r;
