@@ -5,7 +5,7 @@ using Xunit;
 
 public class Ed25519Tests
 {
-    static byte[] Hexa(string s) => Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(2 * i, 2), 16)).ToArray();
+    internal static byte[] Hexa(string s) => Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(2 * i, 2), 16)).ToArray();
 
     // RFC 8032, 7.1, TEST 2: a one-byte message.
     const string CLE = "3d4017c3e843895a92b70aa74d1b7ebc9c982ccf2ec4968cc0cd55f12af4660c";

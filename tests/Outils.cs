@@ -22,8 +22,7 @@ sealed class Site : IDisposable
 
     public Site()
     {
-        var hexa = Python("construire", Dossier).Trim();
-        Cle = Enumerable.Range(0, 32).Select(i => Convert.ToByte(hexa.Substring(2 * i, 2), 16)).ToArray();
+        Cle = Ed25519Tests.Hexa(Python("construire", Dossier).Trim());
         serveur = Process.Start(new ProcessStartInfo("python3", Args("servir", Dossier))
             { UseShellExecute = false, RedirectStandardOutput = true });
         Url = serveur.StandardOutput.ReadLine();

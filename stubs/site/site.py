@@ -103,7 +103,7 @@ def construire(dossier, version_manager="1.0.0"):
                     f.write(PNG)
     with open(os.path.join(www(dossier), "catalogue.json"), "w", encoding="utf-8") as f:
         json.dump({"logiciels": catalogue}, f, ensure_ascii=False)
-    publier(dossier, MANAGER["produit"], MANAGER["version"], MANAGER["fichier"], version_manager, {})
+    publier_id(dossier, "manager", version_manager, [])
     return privee.public_key().public_bytes(serialization.Encoding.Raw, serialization.PublicFormat.Raw).hex()
 
 
