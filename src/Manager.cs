@@ -918,7 +918,7 @@ class Manager
 
     // Quoi faire au lancement : installer, relancer la copie installée ou
     // ouvrir.
-    internal static (string chemin, string raison) ChoisirDepart(string exe,
+    internal static (string action, string chemin) ChoisirDepart(string exe,
         string enregistre, bool relance)
     {
         string installe;

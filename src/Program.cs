@@ -19,16 +19,16 @@ static class Program
                 RuntimeHelpers.RunClassConstructor(typeof(Manager).TypeHandle);
                 Manager.EffacerAncien();
                 if (args.Contains("--demarrage")) return Demarrage();
-                string alors;
+                string enregistre;
                 // An unreadable registry entry is treated as no registered install.
-                try { alors = Installation.DossierEnregistre(); }
-                catch (Exception e) when (e is SecurityException || e is UnauthorizedAccessException || e is IOException) { alors = null; }
-                var (action, dossier) = Manager.ChoisirDepart(Manager.Exe, alors, args.Contains("--relance"));
+                try { enregistre = Installation.DossierEnregistre(); }
+                catch (Exception e) when (e is SecurityException || e is UnauthorizedAccessException || e is IOException) { enregistre = null; }
+                var (action, installe) = Manager.ChoisirDepart(Manager.Exe, enregistre, args.Contains("--relance"));
                 // If relaunching the installed copy fails, this process falls through and opens
                 // its own window.
                 if (action == "relancer")
-                        try { Manager.LancerExe(dossier, new[] { "--relance" }); return 0; } catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is IOException) { }
-                var m = new Manager(dossier != null ? Path.GetDirectoryName(dossier) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TT Manager"),
+                        try { Manager.LancerExe(installe, new[] { "--relance" }); return 0; } catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is IOException) { }
+                var m = new Manager(installe != null ? Path.GetDirectoryName(installe) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TT Manager"),
                         "https://editeur.example/logiciel/", null, null, null)
                 {
                         Bienvenue = action == "installer",
