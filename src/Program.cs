@@ -29,7 +29,7 @@ static class Program
                 if (action == "relancer")
                         try { Manager.LancerExe(installe, new[] { "--relance" }); return 0; } catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is IOException) { }
                 var m = new Manager(installe != null ? Path.GetDirectoryName(installe) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TT Manager"),
-                        "https://editeur.example/logiciel/", null, null, null)
+                        Manager.BASE, null, null, null)
                 {
                         Bienvenue = action == "installer",
                         Premier = args.Contains("--premier"),
@@ -79,7 +79,7 @@ static class Program
                 {
                         using (var f = new FenetreCachee())
                         {
-                                var m = new Manager(Path.GetDirectoryName(Manager.Exe), "https://editeur.example/logiciel/", null, null, null)
+                                var m = new Manager(Path.GetDirectoryName(Manager.Exe), Manager.BASE, null, null, null)
                                 { Fenetre = f };
                                 // After a check that reports true, waits ten seconds so the
                                 // balloon can still be seen before the icon is disposed.
