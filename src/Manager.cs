@@ -394,8 +394,8 @@ class Manager
             bool installe; string version;
             if (chemin == null || !_vu.TryGetValue(id, out var vu)) { installe = false; version = null; }
             else (installe, version) = vu;
-            nouveautes.TryGetValue(id, out var demarrage);
-            var derniere = demarrage == null ? null : demarrage.Version;
+            nouveautes.TryGetValue(id, out var info);
+            var derniere = info == null ? null : info.Version;
             // A program is offered an update when its version can't be read, when a newer one is
             // published, or when it is a copy taken over that is waiting for its check.
             var maj = installe && derniere != null && (version == null
@@ -410,11 +410,11 @@ class Manager
                 { "logo", base_ + logiciel["logo"] },
                 { "capture", logiciel.ContainsKey("capture") ? base_ + logiciel["capture"] : null },
                 { "bientot", Bientot(logiciel) }, { "installe", installe }, { "version", version },
-                { "derniere", derniere }, { "taille", demarrage == null ? null : demarrage.Taille },
+                { "derniere", derniere }, { "taille", info == null ? null : info.Taille },
                 // Ce que l'auteur en a dit, par version. Seules les versions entre celle qui
                 // tourne et celle qu'on installerait.
                 { "nouveautes", (derniere != null && (maj || !installe)
-                                    ? Installation.NouveautesEntre(demarrage.Nouveautes, version, derniere)
+                                    ? Installation.NouveautesEntre(info.Nouveautes, version, derniere)
                                     : new List<KeyValuePair<string, List<string>>>())
                                .Select(p => (object)new object[] { p.Key, p.Value }).ToList() },
                 { "maj", maj }, { "ouvert", ouvert },
