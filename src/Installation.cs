@@ -110,9 +110,9 @@ internal static class Installation
             throw new ArgumentException("catalogue : liste « logiciels » absente");
         var valides = new List<Dictionary<string, object>>();
         var ids = new HashSet<string>();
-        foreach (var fp in liste)
+        foreach (var element in liste)
         {
-            var logiciel = fp as Dictionary<string, object>;
+            var logiciel = element as Dictionary<string, object>;
             if (logiciel == null) throw new ArgumentException("catalogue : un logiciel n'est pas un objet");
             logiciel.TryGetValue("id", out var identifiant);
             var idTexte = identifiant as string;
@@ -349,7 +349,7 @@ internal static class Installation
         // other type, or zero, is ignored.
         if (info.TryGetValue("taille", out var ta)) { if ((ta is int || ta is long) && Convert.ToInt64(ta) > 0) max = Math.Min(max, Convert.ToInt64(ta)); }
 
-        var flux_ = new MemoryStream();
+        var recu = new MemoryStream();
         using (var delai = new CancellationTokenSource())
         using (var reponse = Ouvrir(base_ + (string)logiciel["fichier"], DelaiExe, delai))
         using (var flux = Corps(reponse))
@@ -364,18 +364,18 @@ internal static class Installation
             while ((x = LireBloc(flux, tampon, 0, tampon.Length, delai, DelaiExe)) > 0)
             {
                 if (annule()) throw new Annule();
-                flux_.Write(tampon, 0, x);
-                if (flux_.Length > max) throw new Refuse("téléchargement trop gros");
-                if (progression != null) progression(flux_.Length, total);
+                recu.Write(tampon, 0, x);
+                if (recu.Length > max) throw new Refuse("téléchargement trop gros");
+                if (progression != null) progression(recu.Length, total);
             }
         }
-        var exe = flux_.ToArray();
-        string empreint;
+        var exe = recu.ToArray();
+        string empreinte;
         using (var sha = System.Security.Cryptography.SHA256.Create())
-            empreint = string.Concat(sha.ComputeHash(exe).Select(b => b.ToString("x2")));
+            empreinte = string.Concat(sha.ComputeHash(exe).Select(b => b.ToString("x2")));
         // The hash is compared as lowercase hex against the signed "sha256" text. An uppercase
         // value in version.json would never match, and the download would be refused.
-        if (empreint != info["sha256"] as string) throw new Refuse("téléchargement incomplet");
+        if (empreinte != info["sha256"] as string) throw new Refuse("téléchargement incomplet");
         return ((string)info["version"], exe);
     }
 
@@ -689,13 +689,13 @@ internal static class Installation
                 {
                     if ((c.Attributes & FileAttributes.Directory) == 0)
                     {
-                        string produit;
-                        if (!attendus.TryGetValue(c.Name, out produit)) continue;
+                        string id;
+                        if (!attendus.TryGetValue(c.Name, out id)) continue;
                         string v = VersionExe(c.FullName);
                         var date = c.LastWriteTimeUtc;
                         Tuple<string, DateTime, string> deja;
-                        if (!trouves.TryGetValue(produit, out deja) || Mieux(v, date, deja.Item1, deja.Item2))
-                            trouves[produit] = Tuple.Create(v, date, c.FullName);
+                        if (!trouves.TryGetValue(id, out deja) || Mieux(v, date, deja.Item1, deja.Item2))
+                            trouves[id] = Tuple.Create(v, date, c.FullName);
                     }
                     else if (niveau < 2 && (c.Attributes & FileAttributes.ReparsePoint) == 0)
                         Parcourir(c.FullName, niveau + 1);
