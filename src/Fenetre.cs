@@ -130,10 +130,10 @@ internal sealed class Fenetre : Window, IFenetre, System.Windows.Forms.IWin32Win
             Echec(e.InitializationException.Message);
             return;
         }
-        CoreWebView2Settings r = vue.CoreWebView2.Settings;
-        r.AreDevToolsEnabled = false;
-        r.AreDefaultContextMenusEnabled = false;
-        r.AreBrowserAcceleratorKeysEnabled = false;
+        CoreWebView2Settings reglages = vue.CoreWebView2.Settings;
+        reglages.AreDevToolsEnabled = false;
+        reglages.AreDefaultContextMenusEnabled = false;
+        reglages.AreBrowserAcceleratorKeysEnabled = false;
         vue.CoreWebView2.NewWindowRequested += delegate (object o, CoreWebView2NewWindowRequestedEventArgs a)
         {
             a.Handled = true;
