@@ -30,7 +30,7 @@ internal static class Installation
     /// reserved device names.
     /// </summary>
     static readonly HashSet<string> RESERVES = new HashSet<string>(
-        new HashSet<string> { "CON", "PRN", "AUX", "NUL", "CONIN$", "CONOUT$" }
+        new[] { "CON", "PRN", "AUX", "NUL", "CONIN$", "CONOUT$" }
             .Union(from p in new[] { "COM", "LPT" }
                    from c in "0123456789¹²³" select p + c)
     );
@@ -212,7 +212,7 @@ internal static class Installation
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         return new HttpClient
         {
-            Timeout = System.Threading.Timeout.InfiniteTimeSpan, // les délais sont posés par jeton annulable
+            Timeout = Timeout.InfiniteTimeSpan, // les délais sont posés par jeton annulable
             DefaultRequestHeaders = { CacheControl = new CacheControlHeaderValue { NoCache = true } },
         };
     });
@@ -294,15 +294,15 @@ internal static class Installation
         // Opening for read/write while allowing others to read, write and delete succeeds unless
         // another process holds the file without sharing. A running exe is in that state, which is
         // why an IOException means "open".
-        try { new System.IO.FileStream(exe, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read | System.IO.FileShare.Write | System.IO.FileShare.Delete).Dispose(); return false; }
-        catch (System.IO.FileNotFoundException) { return false; }
-        catch (System.IO.DirectoryNotFoundException) { return false; }
-        catch (System.IO.IOException) { return true; }
+        try { new FileStream(exe, FileMode.Open, FileAccess.ReadWrite, FileShare.Read | FileShare.Write | FileShare.Delete).Dispose(); return false; }
+        catch (FileNotFoundException) { return false; }
+        catch (DirectoryNotFoundException) { return false; }
+        catch (IOException) { return true; }
         catch (UnauthorizedAccessException) { return true; }
     }
 
     static byte[] Hexa(string s)
-    { if (!HEXA.IsMatch(s)) throw new FormatException(); return System.Linq.Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(2 * i, 2), 16)).ToArray(); }
+    { if (!HEXA.IsMatch(s)) throw new FormatException(); return Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(2 * i, 2), 16)).ToArray(); }
 
     static bool Signee(Dictionary<string, object> info, string produit, byte[] cle)
     {
@@ -471,7 +471,7 @@ internal static class Installation
         SafeFileHandle poignee; InfoFichier info;
         // Access 0 queries metadata only, so the open works even on an exe that is running or
         // locked.
-        using (poignee = CreateFileW(fichier, 0, (uint)(System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete),
+        using (poignee = CreateFileW(fichier, 0, (uint)(FileShare.ReadWrite | FileShare.Delete),
             IntPtr.Zero, 3 /* OPEN_EXISTING */, 0, IntPtr.Zero))
         {
             if (poignee.IsInvalid) return null;

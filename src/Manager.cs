@@ -306,7 +306,7 @@ class Manager
     { return Path.Combine(dossier, (string)logiciel["nom"], (string)logiciel["exe"]); }
     // Un logiciel annoncé sans être proposé : jamais téléchargé ni installé.
     static bool Bientot(Dico l)
-    { return l.TryGetValue("bientot", out var b) is true && b is bool on && on; }
+    { return l.TryGetValue("bientot", out var b) && b is bool on && on; }
     Dico Logiciel(string id)
     { lock (_verrou) return catalogue.FirstOrDefault(l => (string)l["id"] == id && !Bientot(l)); }
 
@@ -361,7 +361,7 @@ class Manager
         Dictionary<string, string> existants;
         bool enLigne;
         Dico majManager;
-        var aVerifier = new HashSet<string>();
+        HashSet<string> aVerifier;
         lock (_verrou)
         {
             (logiciels, nouveautes) = (catalogue, infos);
@@ -898,7 +898,7 @@ class Manager
         return true;
     }
 
-    System.Threading.Timer minuteur;
+    Timer minuteur;
     public bool Bienvenue;
     public bool Premier;
     string installe;
@@ -948,7 +948,7 @@ class Manager
         if (misAJour)
         {
             // L'ancien exécutable s'efface un peu plus tard.
-            minuteur = new System.Threading.Timer(_ => EffacerAncien(), null, DelaiEffacement, -1);
+            minuteur = new Timer(_ => EffacerAncien(), null, DelaiEffacement, -1);
         }
         // Tout en arrière-plan : la fenêtre ouvre tout de suite.
         new Thread(() => { Ouverture(); Boucle(); }) { IsBackground = true, Name = "mises à jour" }.Start();
