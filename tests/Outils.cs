@@ -124,8 +124,9 @@ public abstract class Essai : IDisposable
     /// <summary>Waits until the history holds <paramref name="n"/> entries; returns the newest.</summary>
     internal static Dico Attendre(Manager m, int n)
     {
-        Jusqua(() => Historique(m).Count >= n, "pas d'entrée d'historique");
-        return (Dico)Historique(m)[0];
+        List<object> h = null;
+        Jusqua(() => (h = Historique(m)).Count >= n, "pas d'entrée d'historique");
+        return (Dico)h[0];
     }
 
     /// <summary>Installs a program through the page call and waits for it.</summary>
